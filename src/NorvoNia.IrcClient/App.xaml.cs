@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NorvoNia.IrcClient;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,34 @@
+using System;
+
+namespace NorvoNia.IrcClient.Models;
+
+public enum IrcConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting
+}
+
+public sealed record IrcConnectionStatus(IrcConnectionState State, string Message);
+
+public sealed record IrcUserInfo(string Nick, string Prefix, string Account = "")
+{
+    public string DisplayName => string.IsNullOrEmpty(Prefix) ? Nick : $"{Prefix} {Nick}";
+}
+
+public sealed record IrcChatMessage(
+    DateTimeOffset Time,
+    string Nick,
+    string Text,
+    bool IsAction = false,
+    bool IsNotice = false,
+    bool IsSystem = false,
+    string MessageKey = "");
+
+public sealed record IrcPrivateMessage(
+    DateTimeOffset Time,
+    string PeerNick,
+    string Text,
+    bool IsOutgoing = false,
+    bool IsAction = false);

@@ -1,0 +1,8 @@
+namespace NorvoNia.IrcClient;
+
+public enum ModerationActionKind
+{
+    Kick,
+    TimedBanKick,
+    PermanentBanKick
+}
