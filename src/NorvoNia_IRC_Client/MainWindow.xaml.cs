@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using Microsoft.Web.WebView2.Core;
 using NorvoNia.IrcClient.Models;
-using NorvoNia.IrcClient.Serialization;
 using NorvoNia.IrcClient.Services;
 
 namespace NorvoNia.IrcClient;

@@ -2,18 +2,11 @@ using System;
 
 namespace NorvoNia.IrcClient.Models;
 
-public enum IrcConnectionState
-{
-    Disconnected,
-    Connecting,
-    Connected,
-    Reconnecting
-}
-
 public sealed record IrcConnectionStatus(IrcConnectionState State, string Message);
 
 public sealed record IrcUserInfo(string Nick, string Prefix, string Account = "")
 {
+    public bool IsOperator => Prefix.Contains('~') || Prefix.Contains('&') || Prefix.Contains('@');
     public string DisplayName => string.IsNullOrEmpty(Prefix) ? Nick : $"{Prefix} {Nick}";
 }
 

@@ -65,11 +65,13 @@ public sealed class ClientSettingsService
 {
     private readonly string _filePath;
     private readonly string _baseDir;
-    private readonly JsonSerializerOptions _json = new() { WriteIndented = true };
+    private readonly JsonSerializerOptions _json = new() { WriteIndented = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
+
+    internal static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorvoNia", "IRC Client");
 
     public ClientSettingsService()
     {
-        _baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorvoNia", "IRC Client");
+        _baseDir = DataDirectory;
         Directory.CreateDirectory(_baseDir);
         _filePath = Path.Combine(_baseDir, "settings.json");
     }
@@ -80,7 +82,7 @@ public sealed class ClientSettingsService
         {
             if (!File.Exists(_filePath))
                 return new ClientSettings();
-            return JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(_filePath)) ?? new ClientSettings();
+            return JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(_filePath), _json) ?? new ClientSettings();
         }
         catch
         {

@@ -148,3 +148,71 @@ public sealed class ClientFeatures
     public bool Moderation { get; init; }
     public bool RequestVoteCards { get; init; }
 }
+
+public sealed class ChatStyleInfo
+{
+    public string Color { get; init; } = "#111111";
+    public bool Bold { get; init; }
+    public bool Italic { get; init; }
+    public string Font { get; init; } = "Verdana";
+}
+
+public sealed class UserProfileInfo
+{
+    public string WireNick { get; init; } = "";
+    public string DisplayName { get; init; } = "";
+    public string RoleKey { get; init; } = "member";
+    public bool IsDj { get; init; }
+    public bool IsVip { get; init; }
+    public string AvatarUrl { get; init; } = "";
+    public string StatusText { get; init; } = "";
+    public string StatusIcon { get; init; } = "●";
+    public int Level { get; init; }
+    public int Chats { get; init; }
+    public int Requests { get; init; }
+    public int Rank { get; init; }
+    public int RankTotal { get; init; }
+    public int RankChats { get; init; }
+    public int RankRequests { get; init; }
+    public ChatStyleInfo Style { get; init; } = new();
+}
+
+public sealed class OnlineUserView
+{
+    public string WireNick { get; init; } = "";
+    public string DisplayName { get; init; } = "";
+    public string Prefix { get; init; } = "";
+    public string RoleKey { get; init; } = "guest";
+    public bool IsDjGroup { get; init; }
+    public string AvatarUrl { get; init; } = "";
+    public string StatusText { get; init; } = "";
+    public string StatusIcon { get; init; } = "●";
+    public int Level { get; init; }
+    public int Chats { get; init; }
+    public int Requests { get; init; }
+    public int Rank { get; init; }
+    public int RankTotal { get; init; }
+    public int RankChats { get; init; }
+    public int RankRequests { get; init; }
+}
+
+public sealed class Top1000VsTrack
+{
+    public int Id { get; init; }
+    public string Artist { get; init; } = "";
+    public string Title { get; init; } = "";
+    public int Year { get; init; }
+    public string Section { get; init; } = "";
+}
+
+public sealed class RequestSubmitData
+{
+    public string Name { get; init; } = "";
+    public string Artist { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string AltArtist { get; init; } = "";
+    public string AltTitle { get; init; } = "";
+    public string Message { get; init; } = "";
+    public int TrackId { get; init; }
+    public int ExtraPoints { get; init; }
+}
