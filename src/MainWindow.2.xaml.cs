@@ -84,15 +84,15 @@ public partial class MainWindow : Window
             "NorvoNia", MessageBoxButton.OKCancel,
             MessageBoxImage.Warning, MessageBoxResult.Cancel) != MessageBoxResult.OK) return;
 
-        AdminRequestsStatusText.Text = $"Verzoekje {item.SongId} wordt verwijderd…";
+        AdminRequestsStatusText.Text = $"Verzoekje {item.Id} wordt verwijderd…";
         try
         {
-            var result = await _api.DeleteAdminRequestAsync(item.SongId, true, session.Csrf);
-            var status = result.Admin?.Message ?? result.AnnouncementMessage;
+            var result = await _api.CompleteAdminRequestAsync(item.Id, session.Csrf);
+            var status = result.Message;
             AdminRequestsStatusText.Text = string.IsNullOrWhiteSpace(status)
                 ? "Verzoekje uit de lijst verwijderd."
                 : status;
-            _ = RefreshAdminRequestsAsync(showLoading: false);
+            _ = RefreshAdminRequestsAsync(showStatus: false);
         }
         catch (Exception ex)
         {

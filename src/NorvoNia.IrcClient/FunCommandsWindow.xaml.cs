@@ -62,7 +62,7 @@ public partial class FunCommandsWindow : Window
         TargetBox.IsEnabled = selected.RequiresTarget;
         SelectionInfo.Text = selected.RequiresTarget ? $"{selected.Command} gebruikt een doel/chatter." : $"{selected.Command} heeft geen doel nodig.";
         string target = selected.RequiresTarget ? (TargetBox.Text?.Trim() ?? "iedereen") : "iedereen";
-        PreviewText.Text = FunCommandService.ExpandTemplate(selected.Template, _senderName, target);
+        PreviewText.Text = FunCommandService.ExpandTemplate(selected.Template, _senderName, target, randomize: false);
     }
 
     private string BuildCommandText()

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeights.Bold
         };
-        button.Click += RequestVoteCard_Click;
+        button.Click += RequestList_VoteClick;
         Grid.SetColumn(button, 1);
         grid.Children.Add(button);
 
@@ -92,11 +92,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var result = await _api.VoteRequestAsync(card.MessageId, _session.Csrf);
-            StatusText.Text = result.Message;
-            _ = _api.RegisterIrcLoginAsync(_session, "request_vote:" + card.MessageId);
-            await RefreshChatHistoryAsync();
-            await LoadPublicSidebarInfoAsync();
+            var result = await _api.CastRequestVoteAsync(card.MessageId, _session.Csrf);
+            StatusText.Text = $"+{result.Points} punten voor {result.Artist} — {result.Title}.";
+            RenderChatHistory();
+            await RefreshLiveDjAsync();
         }
         catch (Exception ex)
         {

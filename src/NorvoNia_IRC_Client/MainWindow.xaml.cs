@@ -32,7 +32,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var confirm = MessageBox.Show(
+        var confirm = System.Windows.MessageBox.Show(
             $"Verzoekje van {replied.Name} afhandelen?\n\n{replied.Song}",
             "Admin Verzoekjes",
             MessageBoxButton.YesNo,

@@ -243,7 +243,7 @@ public partial class MainWindow
         return CanonicalVisibleName(wireNick, null);
     }
 
-    private string CanonicalVisibleName(string wireNick, string? profileDisplayName)
+    private string CanonicalVisibleName(string wireNick, string? profileDisplayName = null)
     {
         var resolved = VisibleFallbackNick(profileDisplayName ?? string.Empty);
         if (string.IsNullOrWhiteSpace(resolved))

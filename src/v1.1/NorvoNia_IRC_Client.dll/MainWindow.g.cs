@@ -474,7 +474,7 @@ namespace NorvoNia.IrcClient {
             System.Windows.Controls.ComboBoxItem selected = (this.DjUserComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem);
             string selectedNick = selected?.Tag?.ToString();
             this.DjUserComboBox.Items.Clear();
-            foreach (IrcUserInfo user in this._lastIrcUsers.Where(u => u.Nick.Equals(this._nick, StringComparison.OrdinalIgnoreCase) == false).OrderByDescending(u => u.IsOperator || u.Prefix.Contains("@")).ThenBy(u => ResolveVisibleName(u.Nick), StringComparer.OrdinalIgnoreCase)) {
+            foreach (IrcUserInfo user in this._lastIrcUsers.Where(u => u.Nick.Equals(this._irc.CurrentNick, StringComparison.OrdinalIgnoreCase) == false).OrderByDescending(u => u.IsOperator || u.Prefix.Contains("@")).ThenBy(u => ResolveVisibleName(u.Nick), StringComparer.OrdinalIgnoreCase)) {
                 string name = this.ResolveVisibleName(user.Nick);
                 string prefix = (string.IsNullOrWhiteSpace(user.Prefix) ? string.Empty : (user.Prefix + " "));
                 System.Windows.Controls.ComboBoxItem item = new System.Windows.Controls.ComboBoxItem();
