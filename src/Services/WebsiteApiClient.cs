@@ -800,7 +800,7 @@ public sealed class WebsiteApiClient : IDisposable
     {
         path = (path ?? string.Empty).Trim();
         if (path.Length == 0) return string.Empty;
-        if (Uri.TryCreate(path, UriKind.Absolute, out var absolute)) return absolute.ToString();
+        if (!path.StartsWith('/') && Uri.TryCreate(path, UriKind.Absolute, out var absolute)) return absolute.ToString();
         if (!path.Contains('/'))
             return new Uri(new Uri("https://norvonia.nl/"), "luisteraars/" + path).ToString();
         if (path.StartsWith('/')) return new Uri(new Uri("https://norvonia.nl/"), path.TrimStart('/')).ToString();
