@@ -143,6 +143,7 @@ public class ModerationTests : StandInTest
             await dj.Irc.SetChannelModeAsync('m', false);
             await dj.Irc.SetChannelModeAsync('i', false);
         }
+        await guest.WaitAsync<Line>(l => l.Text.EndsWith("MODE #NorvoNia -i"));
         await guest.Irc.SendMessageAsync("nu wel");
         await dj.WaitAsync<IrcChatMessage>(m => m.Text == "nu wel");
         Assert.False(dj.Saw<IrcChatMessage>(m => m.Text == "mag ik iets zeggen?"));
