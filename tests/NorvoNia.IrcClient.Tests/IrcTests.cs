@@ -13,7 +13,7 @@ public class ChannelTests : StandInTest
     {
         var api = Own(new WebsiteApiClient());
         var session = await api.GuestAsync("Bezoeker1");
-        Assert.True(session.IsGuest && session.Irc.AllowAnonymous);
+        Assert.True(session.IsAuthenticated && session.IsGuest && session.Irc.AllowAnonymous);
         Assert.Empty(session.Irc.Token);
         var guest = await ConnectAsync(api, session);
         var sam = await AccountPeerAsync("Sam");
