@@ -131,7 +131,6 @@ public partial class MainWindow
             return;
         }
 
-        DetachInlineMedia(ChatList);
         var rows = new List<(DateTimeOffset Time, FrameworkElement Row)>();
         foreach (var message in _chatHistory)
         {
@@ -155,12 +154,10 @@ public partial class MainWindow
 
     private void RenderPrivateConversation(PrivateConversationState state)
     {
-        DetachInlineMedia(state.List);
         var rows = state.History
             .Select(x => new IrcChatMessage(x.Time, x.IsOutgoing ? _irc.CurrentNick : x.PeerNick, x.Text, x.IsAction))
             .Select(x => CreateChatRow(x, withActions: false))
-            .OfType<FrameworkElement>()
-            .ToList();
+            .OfType<FrameworkElement>();
         RenderRows(state.List, rows);
     }
 
@@ -178,15 +175,6 @@ public partial class MainWindow
 
         if (stickToBottom) ScrollListToBottom(list);
         else viewer!.ScrollToVerticalOffset(offset);
-    }
-
-    // Geladen media wordt hergebruikt: eerst los van de rij die bij het opnieuw opbouwen verdwijnt.
-    private void DetachInlineMedia(ListBox list)
-    {
-        foreach (var media in _inlineMediaPanels.Values.Where(x => OwningList(x) == list))
-        {
-            ((Panel)media.Parent).Children.Remove(media);
-        }
     }
 
     private static ListBox? OwningList(FrameworkElement element)
@@ -258,6 +246,9 @@ public partial class MainWindow
                 _inlineMediaPanels[key] = media;
                 _ = LoadInlineMediaAsync(media, loading, mediaUrl, name);
             }
+
+            // Geladen media wordt hergebruikt: eerst los van de rij die bij het opnieuw opbouwen verdwijnt.
+            (media.Parent as Panel)?.Children.Remove(media);
             content.Children.Add(media);
         }
         else
