@@ -164,7 +164,7 @@ public partial class MainWindow
     private void RenderRows(ListBox list, IEnumerable<FrameworkElement> rows)
     {
         var viewer = FindScrollViewer(list);
-        var stickToBottom = viewer is null || viewer.VerticalOffset >= viewer.ScrollableHeight - 1;
+        var stickToBottom = IsScrolledToBottom(viewer);
         var offset = viewer?.VerticalOffset ?? 0;
 
         list.Items.Clear();
@@ -294,8 +294,9 @@ public partial class MainWindow
         return null;
     }
 
-    private static bool IsScrolledToBottom(ListBox list) =>
-        FindScrollViewer(list) is not { } viewer || viewer.VerticalOffset >= viewer.ScrollableHeight - 1;
+    private static bool IsScrolledToBottom(ListBox list) => IsScrolledToBottom(FindScrollViewer(list));
+
+    private static bool IsScrolledToBottom(ScrollViewer? viewer) => viewer is null || viewer.VerticalOffset >= viewer.ScrollableHeight - 1;
 
     private static bool IsAtBottom(ScrollChangedEventArgs e) => e.VerticalOffset >= e.ExtentHeight - e.ViewportHeight - 1;
 
