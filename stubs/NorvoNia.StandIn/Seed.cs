@@ -14,27 +14,27 @@ internal static class Seed
         ("Lotte", "luisteren123", "member", 5, 20, 30, 1000),
     ];
 
-    // Request library: id, artist, title, active.
-    public static readonly (int Id, string Artist, string Title, bool Active)[] Library =
+    // Request library, the Top 1000's songs among them: id, artist, title, year, language (the VS section), active.
+    public static readonly (int Id, string Artist, string Title, int Year, string Language, bool Active)[] Library =
     [
-        (101, "Anouk", "Nobody's Wife", true),
-        (102, "Golden Earring", "Radar Love", true),
-        (103, "Doe Maar", "Is Dit Alles", true),
-        (104, "BLØF", "Zoutelande", true),
-        (105, "Racoon", "Oceans", true),
-        (106, "Normaal", "Oerend Hard", false),
-        (107, "De Dijk", "Als Het Golft", true),
+        (101, "Anouk", "Nobody's Wife", 1997, "EN", true),
+        (102, "Golden Earring", "Radar Love", 1973, "EN", true),
+        (103, "Doe Maar", "Is Dit Alles", 1982, "NL", true),
+        (104, "BLØF", "Zoutelande", 2017, "NL", true),
+        (105, "Racoon", "Oceans", 2013, "EN", true),
+        (106, "Normaal", "Oerend Hard", 1981, "NL", false),
+        (107, "De Dijk", "Als Het Golft", 1994, "NL", true),
+        (108, "Queen", "Bohemian Rhapsody", 1975, "EN", true),
+        (109, "Eagles", "Hotel California", 1977, "EN", true),
+        (110, "Led Zeppelin", "Stairway To Heaven", 1971, "EN", true),
+        (111, "Boudewijn de Groot", "Avond", 1997, "NL", true),
+        (112, "Pink Floyd", "Wish You Were Here", 1975, "EN", true),
     ];
 
-    // Top 1000 in last year's order: id, artist, title, year, points.
-    public static readonly (int Id, string Artist, string Title, int Year, int Points)[] Top1000 =
+    // Top 1000 in last year's order: library song id, points.
+    public static readonly (int Id, int Points)[] Top1000 =
     [
-        (201, "Queen", "Bohemian Rhapsody", 1975, 5400),
-        (202, "Eagles", "Hotel California", 1977, 5100),
-        (203, "Led Zeppelin", "Stairway To Heaven", 1971, 5150),
-        (204, "Boudewijn de Groot", "Avond", 1997, 4800),
-        (205, "Pink Floyd", "Wish You Were Here", 1975, 4650),
-        (206, "Golden Earring", "Radar Love", 1973, 4300),
+        (108, 5400), (109, 5100), (110, 5150), (111, 4800), (112, 4650), (102, 4000),
     ];
 
     public static readonly (string Id, string Title)[] Gifs =

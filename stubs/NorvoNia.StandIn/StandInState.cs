@@ -38,6 +38,7 @@ internal sealed class Track
     public required string Artist { get; init; }
     public required string Title { get; init; }
     public int Year { get; init; }
+    public string Language { get; init; } = "";
     public int Points { get; set; }
     public int LastPosition { get; init; }
     public bool Active { get; init; } = true;
@@ -79,11 +80,13 @@ internal sealed class StandInState
         Id = i + 1, Name = a.Name, Password = a.Password, Role = a.Role, Level = a.Level,
         Chats = a.Chats, Requests = a.Requests, Balance = a.Balance,
     }).ToList();
-    public List<Track> Library { get; } = Seed.Library.Select(t => new Track { Id = t.Id, Artist = t.Artist, Title = t.Title, Active = t.Active }).ToList();
-    public List<Track> Top1000 { get; } = Seed.Top1000.Select((t, i) => new Track
+    public List<Track> Library { get; } = Seed.Library.Select(t => new Track
     {
-        Id = t.Id, Artist = t.Artist, Title = t.Title, Year = t.Year, Points = t.Points, LastPosition = i + 1,
+        Id = t.Id, Artist = t.Artist, Title = t.Title, Year = t.Year, Language = t.Language, Active = t.Active,
+        Points = Seed.Top1000.FirstOrDefault(p => p.Id == t.Id).Points, LastPosition = Array.FindIndex(Seed.Top1000, p => p.Id == t.Id) + 1,
     }).ToList();
+    // The Top 1000 are the library's songs with a place in last year's list, under their library id.
+    public IEnumerable<Track> Top1000 => Library.Where(t => t.LastPosition > 0);
     public Dictionary<string, Session> Sessions { get; } = [];
     public List<RequestItem> Queue { get; } = [];
     public List<VoteCard> Cards { get; } = [];

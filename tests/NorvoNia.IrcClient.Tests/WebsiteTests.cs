@@ -116,7 +116,8 @@ public class RequestTests : StandInTest
     {
         var (member, m) = await LoginAsync("Sam");
         var (staff, s) = await LoginAsync("Mila", "modereren123");
-        var song = Assert.Single(await member.SearchRequestTracksAsync("zoutel", "title"));
+        var song = (await member.GetTop1000Async(10))[^1];
+        Assert.Contains(await member.SearchRequestTracksAsync(song.Title, "title"), t => t.Id == song.Id);
         var status = (await member.GetRequestStatusAsync(song.Id))!;
         Assert.True(status.Allowed && status.UserLoggedIn);
         Assert.Equal(song.Id, status.Track!.Id);
@@ -133,6 +134,7 @@ public class RequestTests : StandInTest
         Assert.True(card.CanVote);
         var vote = await member.CastRequestVoteAsync(card.MessageId, m.Csrf);
         Assert.Equal(card.TotalPoints + card.Points, vote.TotalPoints);
+        Assert.Equal(song.Points + card.Points, (await member.GetTop1000VoteStatusAsync(song.Id)).Track.Points);
         Assert.Equal(409, (await Assert.ThrowsAsync<WebsiteApiException>(() => member.CastRequestVoteAsync(card.MessageId, m.Csrf))).StatusCode);
 
         var done = await staff.CompleteAdminRequestAsync(item.Id, s.Csrf);
