@@ -151,7 +151,10 @@ internal sealed class IrcHub(StandInState state)
         {
             case "LS":
                 c.Negotiating = true;
-                c.Send($":{Server} CAP * LS :{Capabilities}");
+                // Like a network whose list does not fit one line, a 302 client gets it over a continuation line.
+                var caps = Capabilities.Split(' ');
+                if (list == "302") { c.Send($":{Server} CAP * LS * :{string.Join(' ', caps[..4])}"); caps = caps[4..]; }
+                c.Send($":{Server} CAP * LS :{string.Join(' ', caps)}");
                 break;
             case "REQ":
                 var wanted = list.Split(' ', StringSplitOptions.RemoveEmptyEntries);

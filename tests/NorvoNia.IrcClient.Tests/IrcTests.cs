@@ -20,6 +20,8 @@ public class ChannelTests : StandInTest
 
         await guest.WaitUsersAsync(u => u.Any(x => x.Nick == "Sam_client" && x.Account == "Sam"));
         await sam.WaitUsersAsync(u => u.Any(x => x.Nick == "Bezoeker1"));
+        // The server's capability list came over a continuation line, and SASL still signed Sam in.
+        Assert.True(sam.Saw<Line>(l => l.Text.Contains(" CAP * LS * :")));
     }
 
     [Fact]
@@ -65,6 +67,17 @@ public class ChannelTests : StandInTest
         var end = Assert.IsType<IrcConnectionStatus>(await JoinAsync(Own(new Peer(api, wrong))));
         Assert.Equal(IrcConnectionState.Error, end.State);
         Assert.Contains("authenticatie is mislukt", end.Message);
+    }
+
+    [Fact]
+    public async Task NickInUseEndsTheJoinWithTheServersReason()
+    {
+        var first = await AccountPeerAsync("Lotte");
+        var (api, session) = await LoginAsync("Lotte");
+        var second = Own(new Peer(api, session));
+        await second.Irc.StartAsync(session.Irc, async ct => (await api.BootstrapAsync(ct))?.Irc);
+        var end = await second.WaitAsync<IrcConnectionStatus>(s => s.State == IrcConnectionState.Error);
+        Assert.Contains($"'{first.Nick}' kan niet worden gebruikt: Deze naam is al in gebruik", end.Message);
     }
 
     [Fact]

@@ -9,7 +9,9 @@ namespace NorvoNia.IrcClient.Services;
 public sealed class IrcClientService : IAsyncDisposable
 {
     private readonly object _gate = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly Dictionary<string, IrcUserInfo> _users = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<string> _advertisedCaps = new();
     private CancellationTokenSource? _runCts;
     private Task? _runTask;
     private ClientWebSocket? _socket;
@@ -244,7 +246,7 @@ public sealed class IrcClientService : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                if (!_manualStop && !ct.IsCancellationRequested)
+                if (!ct.IsCancellationRequested)
                     SetStatus(IrcConnectionState.Error, "IRC-verbinding verbroken: " + ex.Message);
             }
             finally
@@ -304,6 +306,7 @@ public sealed class IrcClientService : IAsyncDisposable
         _saslRequested = false;
         _registrationSent = false;
         _namesCollecting = false;
+        _advertisedCaps.Clear();
         ClearUsers();
     }
 
@@ -557,7 +560,11 @@ public sealed class IrcClientService : IAsyncDisposable
 
         if (subCommand == "LS")
         {
-            var available = capabilities.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            // CAP LS 302 mag de lijst over vervolgregels ("CAP * LS * :…") verdelen; pas de laatste regel rondt hem af.
+            _advertisedCaps.AddRange(capabilities.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            if (parsed.Params.Count > 3 && parsed.Params[2] == "*") return;
+            var available = _advertisedCaps.ToArray();
+            _advertisedCaps.Clear();
             var advertised = new HashSet<string>(available.Select(x => x.Split('=', 2)[0]), StringComparer.OrdinalIgnoreCase);
             var ircv3Desired = new[] { "message-tags", "server-time", "account-tag", "account-notify", "extended-join", "batch", "draft/chathistory", "echo-message" };
             var desired = ircv3Desired.Where(advertised.Contains).ToList();
@@ -646,7 +653,10 @@ public sealed class IrcClientService : IAsyncDisposable
         var socket = _socket;
         if (socket is null || socket.State != WebSocketState.Open) throw new InvalidOperationException("WSS is niet verbonden.");
         var data = Encoding.UTF8.GetBytes(line + "\r\n");
-        await socket.SendAsync(data.AsMemory(), WebSocketMessageType.Text, endOfMessage: true, ct).ConfigureAwait(false);
+        // Een WebSocket staat maar één SendAsync tegelijk toe: chat, PONG en keep-alive wachten op elkaar.
+        await _sendLock.WaitAsync(ct).ConfigureAwait(false);
+        try { await socket.SendAsync(data.AsMemory(), WebSocketMessageType.Text, endOfMessage: true, ct).ConfigureAwait(false); }
+        finally { _sendLock.Release(); }
     }
 
     private static string RedactOutboundProtocolLine(string line)
