@@ -17,6 +17,7 @@ public partial class SettingsWindow : Window
     private bool _loadingControls;
     private bool _closeCommitted;
     private BackgroundSnapshot _committedBackground;
+    private ClientSettings? _settingsBeforeReset;
 
     public SettingsWindow(ClientSettings settings, ClientSettingsService service, Action applyCallback, Action backgroundPreviewCallback)
     {
@@ -190,6 +191,7 @@ public partial class SettingsWindow : Window
 
     private void RestoreCommittedBackgroundPreview()
     {
+        if (_settingsBeforeReset is not null) CopySettings(_settingsBeforeReset, _settings);
         RestoreBackground(_committedBackground);
         _backgroundPreviewCallback();
     }
@@ -435,6 +437,7 @@ public partial class SettingsWindow : Window
         {
             SaveToSettings();
             _committedBackground = CaptureBackground();
+            _settingsBeforeReset = null;
         }
         catch (Exception ex)
         {
@@ -448,6 +451,7 @@ public partial class SettingsWindow : Window
         {
             SaveToSettings();
             _committedBackground = CaptureBackground();
+            _settingsBeforeReset = null;
             _closeCommitted = true;
             DialogResult = true;
         }
@@ -467,6 +471,7 @@ public partial class SettingsWindow : Window
     private void Reset_Click(object sender, RoutedEventArgs e)
     {
         var defaults = new ClientSettings();
+        _settingsBeforeReset ??= CopySettings(_settings, new ClientSettings());
         _settings.ThemePreset = defaults.ThemePreset;
         _settings.UiDensity = defaults.UiDensity;
         _settings.UserListPosition = defaults.UserListPosition;
@@ -501,6 +506,13 @@ public partial class SettingsWindow : Window
         _settings.UserListBackgroundImageOpacity = defaults.UserListBackgroundImageOpacity;
         LoadFromSettings();
         PreviewBackgroundsFromControls();
+    }
+
+    // Standaardwaarden gaan meteen in de gedeelde instellingen; Annuleren of sluiten zet de waarden van vóór de reset terug.
+    private static ClientSettings CopySettings(ClientSettings from, ClientSettings to)
+    {
+        foreach (var property in typeof(ClientSettings).GetProperties()) property.SetValue(to, property.GetValue(from));
+        return to;
     }
 
     private sealed record BackgroundSnapshot(
