@@ -1,47 +1,11 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.Tracing;
-using System.Globalization;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Runtime;
-using System.Runtime.InteropServices.ComTypes;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Automation.Provider;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Input;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Media3D;
-using System.Windows.Media.Effects;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using NorvoNia.IrcClient.Models;
 using NorvoNia.IrcClient.Services;
 
 namespace NorvoNia.IrcClient {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class MainWindow : System.Windows.Window {
         
         private async System.Threading.Tasks.Task VoteTop1000VsAsync(int pollInfoId) {
-            UserSession userSession = this._session;
+            UserSession? userSession = this._session;
             if (((userSession == null) || (userSession.IsAuthenticated == false)) 
                     || userSession.IsGuest) {
                 this.Top1000StatusText.Text = "Log in met je account om een plaat te kiezen.";
@@ -50,9 +14,9 @@ namespace NorvoNia.IrcClient {
             try {
                 this.Top1000VsLeftButton.IsEnabled = false;
                 this.Top1000VsRightButton.IsEnabled = false;
-                Top1000VoteResult result = await this._api.VoteTop1000VsAsync(pollInfoId, this._session.Csrf);
+                Top1000VoteResult result = await this._api.VoteTop1000VsAsync(pollInfoId, userSession.Csrf);
                 this.Top1000StatusText.Text = result.Message;
-                this.Top1000BalanceText.Text = ((string)(System.String.Concat(result.Balance.ToString("N0"))));
+                this.Top1000BalanceText.Text = result.Balance.ToString("N0");
                 Top1000VsState refreshed = await this._api.GetTop1000VsAsync();
                 this._top1000Vs = refreshed;
                 this.RenderTop1000Vs(this._top1000Vs);
@@ -80,7 +44,7 @@ namespace NorvoNia.IrcClient {
             this.Top1000VsRightButton.Visibility = ((state.Enabled && (state.Right != null)) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
         }
         
-        private static void RenderTop1000VsTrack(Top1000VsTrack track, System.Windows.Controls.TextBlock artist, System.Windows.Controls.TextBlock title, System.Windows.Controls.TextBlock meta) {
+        private static void RenderTop1000VsTrack(Top1000VsTrack? track, System.Windows.Controls.TextBlock artist, System.Windows.Controls.TextBlock title, System.Windows.Controls.TextBlock meta) {
             if (track == null) {
                 artist.Text = System.String.Empty;
                 title.Text = System.String.Empty;
@@ -163,7 +127,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async void Top1000PageSize_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
-            System.Windows.Controls.ComboBoxItem selectedItem = (this.Top1000PageSizeBox?.SelectedItem as System.Windows.Controls.ComboBoxItem);
+            System.Windows.Controls.ComboBoxItem? selectedItem = (this.Top1000PageSizeBox?.SelectedItem as System.Windows.Controls.ComboBoxItem);
             if ((selectedItem == null)) {
                 return;
             }
@@ -214,7 +178,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async void MainTabs_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
-            if ((((object)(e.Source)) != ((object)(this.MainTabs)))) {
+            if ((e.Source != this.MainTabs)) {
                 return;
             }
             if (this.ChatMainTab.IsSelected) {
@@ -308,7 +272,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async void RequestSearchResults_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
-            RequestTrackInfo track = (this.RequestSearchResults.SelectedItem as RequestTrackInfo);
+            RequestTrackInfo? track = (this.RequestSearchResults.SelectedItem as RequestTrackInfo);
             if ((track == null)) {
                 return;
             }
@@ -320,7 +284,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async System.Threading.Tasks.Task RefreshRequestStatusAsync(int pollInfoId = 0) {
-            UserSession session = this._session;
+            UserSession? session = this._session;
             if (((session == null) || (session.IsAuthenticated == false))) {
                 this.SetRequestLoggedOutState();
                 return;
@@ -334,7 +298,7 @@ namespace NorvoNia.IrcClient {
                 this._requestStatus = status;
                 this.RequestStatusTitle.Text = status.Title;
                 this.RequestStatusMessage.Text = status.Message;
-                this.RequestQueueText.Text = (string)System.String.Concat("Wachtrij: ", status.QueueCount.ToString("N0"), " / ", status.QueueLimit.ToString("N0"));
+                this.RequestQueueText.Text = System.String.Concat("Wachtrij: ", status.QueueCount.ToString("N0"), " / ", status.QueueLimit.ToString("N0"));
                 this.RequestBalanceText.Text = (status.UserLoggedIn ? ("Stemsaldo: " + status.UserBalance.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("nl-NL"))) : "Stemsaldo: alleen voor leden");
                 this.RequestExtraLimitText.Text = (status.UserLoggedIn ? ("Extra punten mogelijk: maximaal " + status.AvailableExtraPoints.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("nl-NL"))) : "Extra punten: alleen voor leden");
                 this.RequestNameBox.Text = (string.IsNullOrWhiteSpace(status.UserName) ? session.Nick : status.UserName);
@@ -373,13 +337,13 @@ namespace NorvoNia.IrcClient {
         }
         
         private async void RequestSubmit_Click(object sender, System.Windows.RoutedEventArgs e) {
-            UserSession session = this._session;
+            UserSession? session = this._session;
             if (((session == null) 
                         || (session.IsAuthenticated == false))) {
                 this.RequestResultText.Text = "Log eerst in met je account of als gast.";
                 return;
             }
-            RequestStatusInfo status = this._requestStatus;
+            RequestStatusInfo? status = this._requestStatus;
             if (((status == null) 
                         || (status.Allowed == false))) {
                 this.RequestResultText.Text = (this._requestStatus?.Message ?? "De verzoekbox is momenteel niet beschikbaar.");
@@ -400,12 +364,12 @@ namespace NorvoNia.IrcClient {
                 this.RequestResultText.Text = "Vul een geldig aantal extra punten in.";
                 return;
             }
-            if ((this._requestStatus.UserLoggedIn 
-                        && (extraPoints > this._requestStatus.AvailableExtraPoints))) {
-                this.RequestResultText.Text = ((string)(System.String.Concat("Je kunt nu maximaal ", this._requestStatus.AvailableExtraPoints.ToString("N0"), " extra punten inzetten.")));
+            if ((status.UserLoggedIn 
+                        && (extraPoints > status.AvailableExtraPoints))) {
+                this.RequestResultText.Text = System.String.Concat("Je kunt nu maximaal ", status.AvailableExtraPoints.ToString("N0"), " extra punten inzetten.");
                 return;
             }
-            if (((this._requestStatus.UserLoggedIn == false) 
+            if (((status.UserLoggedIn == false) 
                         && (extraPoints > 0))) {
                 this.RequestResultText.Text = "Extra punten zijn alleen beschikbaar voor ingelogde leden.";
                 return;
@@ -451,7 +415,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private void ModeratorButton_Click(object sender, System.Windows.RoutedEventArgs e) {
-            UserSession userSession = this._session;
+            UserSession? userSession = this._session;
             if (((userSession == null) || (userSession.CanManageChannel == false))) {
                 return;
             }
@@ -459,20 +423,20 @@ namespace NorvoNia.IrcClient {
             this.RefreshDjUserList();
         }
         
-        private void Irc_ChannelTopicChanged(object sender, string topic) {
-            this.Dispatcher.Invoke(new System.Action(() => {
+        private void Irc_ChannelTopicChanged(object? sender, string topic) {
+            this.Dispatcher.Invoke(() => {
                         if ((this.DjTopicBox.IsKeyboardFocusWithin == false)) {
                             this.DjTopicBox.Text = topic;
                         }
-                    }));
+                    });
         }
         
         private void RefreshDjUserList() {
             if ((this.DjUserComboBox == null)) {
                 return;
             }
-            System.Windows.Controls.ComboBoxItem selected = (this.DjUserComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem);
-            string selectedNick = selected?.Tag?.ToString();
+            System.Windows.Controls.ComboBoxItem? selected = (this.DjUserComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem);
+            string? selectedNick = selected?.Tag?.ToString();
             this.DjUserComboBox.Items.Clear();
             foreach (IrcUserInfo user in this._lastIrcUsers.Where(u => u.Nick.Equals(this._irc.CurrentNick, StringComparison.OrdinalIgnoreCase) == false).OrderByDescending(u => u.IsOperator || u.Prefix.Contains("@")).ThenBy(u => ResolveVisibleName(u.Nick), StringComparer.OrdinalIgnoreCase)) {
                 string name = this.ResolveVisibleName(user.Nick);
@@ -493,8 +457,8 @@ namespace NorvoNia.IrcClient {
         }
         
         private string SelectedDjWireNick() {
-            System.Windows.Controls.ComboBoxItem selected = (this.DjUserComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem);
-            string fromTag = selected?.Tag?.ToString();
+            System.Windows.Controls.ComboBoxItem? selected = (this.DjUserComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem);
+            string? fromTag = selected?.Tag?.ToString();
             if ((string.IsNullOrWhiteSpace(fromTag) == false)) {
                 return fromTag;
             }
@@ -503,7 +467,7 @@ namespace NorvoNia.IrcClient {
         
         private bool CanRunDjAction(out string target) {
             target = this.SelectedDjWireNick();
-            UserSession userSession = this._session;
+            UserSession? userSession = this._session;
             if (((userSession == null) 
                         || (userSession.CanManageChannel == false))) {
                 this.DjActionStatusText.Text = "Je account heeft geen DJ/MOD-kanaalrechten.";
@@ -536,7 +500,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async void DjRefreshUsers_Click(object sender, System.Windows.RoutedEventArgs e) {
-            UserSession userSession = this._session;
+            UserSession? userSession = this._session;
             if (((userSession == null) || (userSession.CanManageChannel == false))) {
                 return;
             }
@@ -578,7 +542,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async void DjTopicSave_Click(object sender, System.Windows.RoutedEventArgs e) {
-            UserSession userSession = this._session;
+            UserSession? userSession = this._session;
             if (((userSession == null) || (userSession.CanManageChannel == false))) {
                 this.DjActionStatusText.Text = "Geen kanaalrechten.";
                 return;
@@ -593,7 +557,7 @@ namespace NorvoNia.IrcClient {
         }
         
         private async System.Threading.Tasks.Task SetDjChannelModeAsync(char mode, bool enabled, string label) {
-            UserSession userSession = this._session;
+            UserSession? userSession = this._session;
             if (((userSession == null) || (userSession.CanManageChannel == false))) {
                 this.DjActionStatusText.Text = "Geen kanaalrechten.";
                 return;

@@ -407,7 +407,7 @@ public sealed class WebsiteApiClient : IDisposable
         };
     }
 
-    public async Task<RequestStatusInfo?> GetRequestStatusAsync(int pollInfoId = 0, CancellationToken ct = default)
+    public async Task<RequestStatusInfo> GetRequestStatusAsync(int pollInfoId = 0, CancellationToken ct = default)
     {
         await EnsureApiResolvedAsync(ct).ConfigureAwait(false);
         var endpoint = new UriBuilder(new Uri(_apiUri, "request.php"))

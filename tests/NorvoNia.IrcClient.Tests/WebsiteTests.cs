@@ -118,12 +118,12 @@ public class RequestTests : StandInTest
         var (staff, s) = await LoginAsync("Mila", "modereren123");
         var song = (await member.GetTop1000Async(10))[^1];
         Assert.Contains(await member.SearchRequestTracksAsync(song.Title, "title"), t => t.Id == song.Id);
-        var status = (await member.GetRequestStatusAsync(song.Id))!;
+        var status = await member.GetRequestStatusAsync(song.Id);
         Assert.True(status.Allowed && status.UserLoggedIn);
         Assert.Equal(song.Id, status.Track!.Id);
 
         await member.SubmitRequestAsync(new RequestSubmitData { Name = "Sam", Message = "voor mijn moeder", TrackId = song.Id, ExtraPoints = 10 }, m.Csrf);
-        Assert.True((await member.GetRequestStatusAsync(song.Id))!.TrackLocked);
+        Assert.True((await member.GetRequestStatusAsync(song.Id)).TrackLocked);
         Assert.Equal(403, (await Assert.ThrowsAsync<WebsiteApiException>(() => member.GetAdminRequestQueueAsync())).StatusCode);
         var item = Assert.Single((await staff.GetAdminRequestQueueAsync()).Items, i => i.SongId == song.Id);
         Assert.Equal(("voor mijn moeder", 10), (item.Message, item.ExtraPoints));
