@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using NorvoNia.IrcClient.Models;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using NorvoNia.IrcClient.Services;
 
 namespace NorvoNia.IrcClient;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using NorvoNia.IrcClient.Models;
-using NorvoNia.IrcClient.Services;
 
 namespace NorvoNia.IrcClient;
 

@@ -1,14 +1,9 @@
-using System.ComponentModel;
 using System.IO;
 using System.Text.RegularExpressions;
-using Microsoft.Web.WebView2.Core;
 using NorvoNia.IrcClient.Models;
 using NorvoNia.IrcClient.Services;
 using Microsoft.Win32;
-using System.Net.Http;
 using System.Windows;
-using System.Windows.Documents;
-using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Path = System.IO.Path;

@@ -2,11 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
 using NorvoNia.IrcClient.Models;
-using NorvoNia.IrcClient.Services;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace NorvoNia.IrcClient;
 

@@ -1,17 +1,7 @@
 using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using Microsoft.Web.WebView2.Core;
 using NorvoNia.IrcClient.Models;
 using NorvoNia.IrcClient.Services;
 

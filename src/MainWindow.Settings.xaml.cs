@@ -1,16 +1,8 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Media.Animation;
-using System.Windows.Shell;
-using System.Windows.Threading;
 using NorvoNia.IrcClient.Models;
 using NorvoNia.IrcClient.Services;
 using System.Text.RegularExpressions;
