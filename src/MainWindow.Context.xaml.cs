@@ -101,7 +101,7 @@ public partial class MainWindow
 
     private static Border CreateAvatarHost()
     {
-        var host = new Border
+        return new Border
         {
             Width = 32,
             Height = 32,
@@ -112,7 +112,6 @@ public partial class MainWindow
             BorderThickness = new Thickness(1),
             Child = CreateDefaultAvatarContent()
         };
-        return host;
     }
 
     private static FrameworkElement CreateDefaultAvatarContent()
@@ -166,7 +165,7 @@ public partial class MainWindow
             {
                 Width = 32,
                 Height = 32,
-                Stretch = System.Windows.Media.Stretch.UniformToFill,
+                Stretch = Stretch.UniformToFill,
                 Source = image
             };
         }

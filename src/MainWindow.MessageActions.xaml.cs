@@ -425,7 +425,7 @@ public partial class MainWindow : Window
 
     private void Emoji_Click(object sender, RoutedEventArgs e)
     {
-        var items = new ContextMenu();
+        var menu = new ContextMenu();
         foreach (var emoji in new[] { "😀", "😂", "🤣", "😊", "😍", "😘", "😎", "🤔", "😮", "😢", "😭", "😡", "👍", "👎", "👏", "🙏", "❤️", "🔥", "⭐", "🎵", "🎶", "🎧", "📻", "🥳", "🍻", "☕", "💯", "😉", "🤪", "🕺" })
         {
             var item = new MenuItem
@@ -442,10 +442,10 @@ public partial class MainWindow : Window
                 MessageBox.CaretIndex = index + value.Length;
                 MessageBox.Focus();
             };
-            items.Items.Add(item);
+            menu.Items.Add(item);
         }
-        items.PlacementTarget = EmojiButton;
-        items.IsOpen = true;
+        menu.PlacementTarget = EmojiButton;
+        menu.IsOpen = true;
     }
 
     private async void Gif_Click(object sender, RoutedEventArgs e)

@@ -8,7 +8,7 @@ namespace NorvoNia.IrcClient;
 
 public partial class MainWindow : Window
 {
-    private async Task LoadInlineMediaAsync(System.Windows.Controls.StackPanel panel, System.Windows.Controls.TextBlock loading, string url, string senderName)
+    private async Task LoadInlineMediaAsync(StackPanel panel, TextBlock loading, string url, string senderName)
     {
         try
         {
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
                     BorderBrush = new SolidColorBrush(Color.FromRgb(199, 214, 222)),
                     BorderThickness = new Thickness(1),
                     Background = Brushes.White,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Left
+                    HorizontalAlignment = HorizontalAlignment.Left
                 };
                 image.MouseLeftButtonUp += (_, _) =>
                 {
@@ -80,14 +80,14 @@ public partial class MainWindow : Window
 
     private void Color_Click(object sender, RoutedEventArgs e)
     {
-        var menu = new System.Windows.Controls.ContextMenu();
+        var menu = new ContextMenu();
         foreach (var item in new[]
         {
             ("Zwart", "#111111"), ("Blauw", "#008EE8"), ("Cyaan", "#00A7C7"), ("Rood", "#D93A52"),
             ("Roze", "#E64E8B"), ("Paars", "#7B4FE0"), ("Groen", "#1A8F5A"), ("Oranje", "#D97706"), ("Grijs", "#5D6670")
         })
         {
-            var mi = new System.Windows.Controls.MenuItem { Header = item.Item1, Foreground = SafeColorBrush(item.Item2), FontWeight = FontWeights.Bold, Tag = item.Item2 };
+            var mi = new MenuItem { Header = item.Item1, Foreground = SafeColorBrush(item.Item2), FontWeight = FontWeights.Bold, Tag = item.Item2 };
             mi.Click += async (_, _) => { _currentStyle = new ChatStyleInfo { Color = (string)mi.Tag!, Bold = _currentStyle.Bold, Italic = _currentStyle.Italic, Font = _currentStyle.Font }; ApplyStyleButtons(); await PersistCurrentStyleAsync(); };
             menu.Items.Add(mi);
         }
@@ -118,8 +118,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var saved = await _api.SaveChatStyleAsync(_currentStyle, _session.Csrf);
-            _currentStyle = saved;
+            _currentStyle = await _api.SaveChatStyleAsync(_currentStyle, _session.Csrf);
             ApplyStyleButtons();
             await RefreshUserProfilesAsync(_lastIrcUsers);
         }
@@ -135,7 +134,7 @@ public partial class MainWindow : Window
         OnlineUsersPanel.Children.Clear();
         if (users.Count == 0)
         {
-            OnlineUsersPanel.Children.Add(new System.Windows.Controls.TextBlock
+            OnlineUsersPanel.Children.Add(new TextBlock
             {
                 Text = "Nog niet verbonden",
                 Foreground = new SolidColorBrush(Color.FromRgb(158, 171, 181)),
@@ -193,13 +192,13 @@ public partial class MainWindow : Window
         };
     }
 
-    private System.Windows.FrameworkElement CreateSectionHeader(string title)
+    private FrameworkElement CreateSectionHeader(string title)
     {
         return new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(35, 43, 50)),
             Padding = new Thickness(10, 7, 10, 7),
-            Child = new System.Windows.Controls.TextBlock
+            Child = new TextBlock
             {
                 Text = title,
                 FontFamily = new FontFamily("Verdana"),
@@ -210,13 +209,13 @@ public partial class MainWindow : Window
         };
     }
 
-    private System.Windows.FrameworkElement CreateUserRow(OnlineUserView user)
+    private FrameworkElement CreateUserRow(OnlineUserView user)
     {
         var factor = _settings.ChatZoomPercent / 100.0;
-        var grid = new System.Windows.Controls.Grid { Margin = new Thickness(8, 6, 8, 6) };
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = _settings.ShowUserAvatars ? new System.Windows.GridLength(38) : new System.Windows.GridLength(0) });
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+        var grid = new Grid { Margin = new Thickness(8, 6, 8, 6) };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = _settings.ShowUserAvatars ? new GridLength(38) : new GridLength(0) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var avatar = CreateAvatarHost();
         avatar.Visibility = _settings.ShowUserAvatars ? Visibility.Visible : Visibility.Collapsed;
@@ -225,11 +224,11 @@ public partial class MainWindow : Window
             avatar.Tag = user.AvatarUrl;
             _ = LoadAvatarAsync(avatar, user.AvatarUrl);
         }
-        System.Windows.Controls.Grid.SetColumn(avatar, 0);
+        Grid.SetColumn(avatar, 0);
         grid.Children.Add(avatar);
 
-        var textStack = new System.Windows.Controls.StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        textStack.Children.Add(new System.Windows.Controls.TextBlock
+        var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        textStack.Children.Add(new TextBlock
         {
             Text = user.DisplayName,
             FontFamily = new FontFamily("Verdana"),
@@ -240,7 +239,7 @@ public partial class MainWindow : Window
         });
         if (!string.IsNullOrWhiteSpace(user.StatusText))
         {
-            textStack.Children.Add(new System.Windows.Controls.TextBlock
+            textStack.Children.Add(new TextBlock
             {
                 Text = user.StatusIcon + " " + user.StatusText,
                 FontFamily = new FontFamily("Verdana"),
@@ -255,7 +254,7 @@ public partial class MainWindow : Window
             if (user.Chats > 0) stats.Add($"{user.Chats:N0} chats");
             if (user.Requests > 0) stats.Add($"{user.Requests:N0} verzoekjes");
             if (user.Rank > 0) stats.Add($"#{user.Rank}");
-            textStack.Children.Add(new System.Windows.Controls.TextBlock
+            textStack.Children.Add(new TextBlock
             {
                 Text = string.Join(" · ", stats),
                 FontFamily = new FontFamily("Verdana"),
@@ -264,13 +263,13 @@ public partial class MainWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis
             });
         }
-        System.Windows.Controls.Grid.SetColumn(textStack, 1);
+        Grid.SetColumn(textStack, 1);
         grid.Children.Add(textStack);
 
-        var badges = new System.Windows.Controls.WrapPanel
+        var badges = new WrapPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
             MaxWidth = 105
         };
@@ -287,10 +286,10 @@ public partial class MainWindow : Window
         }
         if (!string.IsNullOrWhiteSpace(user.Prefix))
             badges.Children.Add(CreateUserMetaBadge(user.Prefix, "IRC kanaalrol", RoleColor(user.RoleKey), factor));
-        System.Windows.Controls.Grid.SetColumn(badges, 2);
+        Grid.SetColumn(badges, 2);
         grid.Children.Add(badges);
 
-        var border = new Border
+        return new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(22, 29, 36)),
             BorderBrush = new SolidColorBrush(Color.FromArgb(35, 255, 255, 255)),
@@ -299,7 +298,6 @@ public partial class MainWindow : Window
             ContextMenu = BuildUserContextMenu(user),
             ToolTip = BuildUserToolTip(user)
         };
-        return border;
     }
 
     private static Border CreateUserMetaBadge(string text, string tooltip, Color color, double factor)
@@ -313,7 +311,7 @@ public partial class MainWindow : Window
             Padding = new Thickness(5, 1.5, 5, 1.5),
             Margin = new Thickness(2, 1, 0, 1),
             ToolTip = tooltip,
-            Child = new System.Windows.Controls.TextBlock
+            Child = new TextBlock
             {
                 Text = text,
                 FontSize = 9.5 * factor,
@@ -348,33 +346,33 @@ public partial class MainWindow : Window
         _ => Color.FromRgb(82, 224, 243)
     };
 
-    private System.Windows.Controls.ContextMenu BuildUserContextMenu(OnlineUserView user)
+    private ContextMenu BuildUserContextMenu(OnlineUserView user)
     {
-        var menu = new System.Windows.Controls.ContextMenu();
+        var menu = new ContextMenu();
         var isSelf = string.Equals(user.WireNick, _irc.CurrentNick, StringComparison.OrdinalIgnoreCase);
         var isProtected = IsProtectedContextNick(user.WireNick);
 
-        var statsItem = new System.Windows.Controls.MenuItem { Header = "👤 Profiel / statistieken" };
+        var statsItem = new MenuItem { Header = "👤 Profiel / statistieken" };
         statsItem.Click += (_, _) => ShowUserStats(user);
         menu.Items.Add(statsItem);
 
-        var privateItem = new System.Windows.Controls.MenuItem { Header = "💬 Privé gesprek", IsEnabled = !isSelf && !isProtected && _session?.IsAuthenticated == true && _session.Features.PrivateMessages };
+        var privateItem = new MenuItem { Header = "💬 Privé gesprek", IsEnabled = !isSelf && !isProtected && _session?.IsAuthenticated == true && _session.Features.PrivateMessages };
         privateItem.Click += (_, _) => OpenPrivateConversation(user.WireNick, true);
         menu.Items.Add(privateItem);
 
         if (_session?.CanManageChannel == true && !isSelf && !isProtected)
         {
-            menu.Items.Add(new System.Windows.Controls.Separator());
-            var kick = new System.Windows.Controls.MenuItem { Header = "↪ Kick…" };
+            menu.Items.Add(new Separator());
+            var kick = new MenuItem { Header = "↪ Kick…" };
             kick.Click += async (_, _) => await RunContextModerationAsync(user, ModerationActionKind.Kick);
             menu.Items.Add(kick);
-            var timed = new System.Windows.Controls.MenuItem { Header = "⏱ Tijdelijk bannen + kick…" };
+            var timed = new MenuItem { Header = "⏱ Tijdelijk bannen + kick…" };
             timed.Click += async (_, _) => await RunContextModerationAsync(user, ModerationActionKind.TimedBanKick);
             menu.Items.Add(timed);
-            var permanent = new System.Windows.Controls.MenuItem { Header = "⛔ Permanent bannen + kick…" };
+            var permanent = new MenuItem { Header = "⛔ Permanent bannen + kick…" };
             permanent.Click += async (_, _) => await RunContextModerationAsync(user, ModerationActionKind.PermanentBanKick);
             menu.Items.Add(permanent);
-            var unban = new System.Windows.Controls.MenuItem { Header = "✓ Ban opheffen" };
+            var unban = new MenuItem { Header = "✓ Ban opheffen" };
             unban.Click += async (_, _) => await RunContextUnbanAsync(user);
             menu.Items.Add(unban);
         }

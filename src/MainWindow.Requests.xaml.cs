@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     // ── Admin request: complete and refresh the queue ──
     private async void AdminRequestsApprove_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as Button)?.CommandParameter is not AdminRequestItem replied)
+        if ((sender as Button)?.CommandParameter is not AdminRequestItem item)
         {
             return;
         }
@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         }
 
         var confirm = System.Windows.MessageBox.Show(
-            $"Verzoekje van {replied.Name} afhandelen?\n\n{replied.Song}",
+            $"Verzoekje van {item.Name} afhandelen?\n\n{item.Song}",
             "Admin Verzoekjes",
             MessageBoxButton.YesNo,
             MessageBoxImage.Question);
@@ -34,8 +34,8 @@ public partial class MainWindow : Window
 
         try
         {
-            AdminRequestsStatusText.Text = $"{replied.Song} afhandelen…";
-            var result = await _api.CompleteAdminRequestAsync(replied.Id, _session.Csrf);
+            AdminRequestsStatusText.Text = $"{item.Song} afhandelen…";
+            var result = await _api.CompleteAdminRequestAsync(item.Id, _session.Csrf);
             AdminRequestsList.ItemsSource = result.Queue.Items;
             AdminRequestsCountText.Text = result.Queue.Count.ToString();
             AdminRequestsEmptyText.Visibility = result.Queue.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             RenderChatHistory();
             AppendSystemLine($"+{result.Points} punten voor {result.Artist} — {result.Title}.");
         }
-        catch (WebsiteApiException api) when (api.StatusCode == 409)
+        catch (WebsiteApiException ex) when (ex.StatusCode == 409)
         {
             card.UserVoted = true;
             card.CanVote = false;

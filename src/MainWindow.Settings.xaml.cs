@@ -385,14 +385,13 @@ public partial class MainWindow : Window
                 image.EndInit();
                 image.Freeze();
 
-                var brush = new ImageBrush(image)
+                return new ImageBrush(image)
                 {
                     Stretch = Stretch.UniformToFill,
                     AlignmentX = AlignmentX.Center,
                     AlignmentY = AlignmentY.Center,
                     Opacity = Math.Clamp(imageOpacity, 0.05, 1.0)
                 };
-                return brush;
             }
             catch { }
         }

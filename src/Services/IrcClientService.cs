@@ -859,14 +859,14 @@ public sealed class IrcClientService : IAsyncDisposable
                     parameters.Add(remainder[1..]);
                     break;
                 }
-                var split2 = remainder.IndexOf(' ');
-                if (split2 < 0)
+                var nextSpace = remainder.IndexOf(' ');
+                if (nextSpace < 0)
                 {
                     parameters.Add(remainder);
                     break;
                 }
-                parameters.Add(remainder[..split2]);
-                remainder = remainder[(split2 + 1)..].TrimStart();
+                parameters.Add(remainder[..nextSpace]);
+                remainder = remainder[(nextSpace + 1)..].TrimStart();
             }
 
             return new IrcLine { Prefix = prefix, Command = command.ToUpperInvariant(), Params = parameters, Tags = tags };
