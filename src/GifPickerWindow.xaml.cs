@@ -15,6 +15,7 @@ public partial class GifPickerWindow : Window
     private int _nextOffset;
     private bool _hasMore;
     private bool _loading;
+    private bool _searchPending;
 
     public string? SelectedGifUrl { get; private set; }
 
@@ -50,7 +51,11 @@ public partial class GifPickerWindow : Window
 
     private async Task LoadAsync(bool reset)
     {
-        if (_loading) return;
+        if (_loading)
+        {
+            _searchPending |= reset;
+            return;
+        }
         _loading = true;
         MoreButton.IsEnabled = false;
         StatusText.Text = string.IsNullOrWhiteSpace(_query) ? "Populaire GIFs laden…" : $"Zoeken naar ‘{_query}’…";
@@ -58,6 +63,7 @@ public partial class GifPickerWindow : Window
         {
             if (reset) _nextOffset = 0;
             var page = await _api.SearchGifsAsync(_query, _nextOffset);
+            if (_searchPending) return;
             foreach (var gif in page.Items)
                 GifPanel.Children.Add(CreateGifCard(gif));
             _hasMore = page.HasMore;
@@ -75,6 +81,11 @@ public partial class GifPickerWindow : Window
         {
             _loading = false;
             MoreButton.IsEnabled = true;
+            if (_searchPending)
+            {
+                _searchPending = false;
+                await LoadAsync(true);
+            }
         }
     }
 

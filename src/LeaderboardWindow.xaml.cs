@@ -10,6 +10,7 @@ public partial class LeaderboardWindow : Window
 {
     private readonly WebsiteApiClient _api;
     private bool _busy;
+    private bool _reloadPending;
     private string _type = "total";
     private int _limit = 10;
 
@@ -23,7 +24,11 @@ public partial class LeaderboardWindow : Window
 
     private async Task LoadAsync()
     {
-        if (_busy) return;
+        if (_busy)
+        {
+            _reloadPending = true;
+            return;
+        }
         _busy = true;
         StatusText.Text = "Laden…";
         MoreButton.IsEnabled = false;
@@ -43,6 +48,11 @@ public partial class LeaderboardWindow : Window
         {
             _busy = false;
             MoreButton.IsEnabled = true;
+        }
+        if (_reloadPending)
+        {
+            _reloadPending = false;
+            await LoadAsync();
         }
     }
 

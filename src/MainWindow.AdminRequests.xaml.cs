@@ -36,11 +36,13 @@ public partial class MainWindow : Window
         var session = _session;
         if (session is null || !session.CanManageChannel || session.IsGuest) return;
 
+        var posted = false;
         try
         {
             var name = string.IsNullOrWhiteSpace(item.Name) ? "een luisteraar" : item.Name.Trim();
             var song = string.IsNullOrWhiteSpace(item.Song) ? "het aangevraagde nummer" : item.Song.Trim();
             await _irc.SendMessageAsync($"🎵 {name}, jouw verzoekje {song} komt eraan!");
+            posted = true;
             if (!item.AnnounceWithVote)
             {
                 AdminRequestsStatusText.Text = $"Aankondiging voor {name} is in de chat geplaatst.";
@@ -61,7 +63,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            AdminRequestsStatusText.Text = item.AnnounceWithVote
+            AdminRequestsStatusText.Text = item.AnnounceWithVote && posted
                 ? $"Aankondiging geplaatst; Stemknop +500 kon niet worden gekoppeld: {ex.Message}"
                 : ex.Message;
         }

@@ -122,6 +122,7 @@ public partial class MainWindow : Window
             return;
         }
 
+        var status = "Niet ingelogd · #NorvoNia staat vast";
         StatusText.Text = "Opgeslagen NorvoNia-login controleren…";
         try
         {
@@ -137,12 +138,12 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            StatusText.Text = "Opgeslagen login kon niet worden hersteld: " + ex.Message;
+            status = "Opgeslagen login kon niet worden hersteld: " + ex.Message;
         }
 
         _remember.Clear();
         _api.ClearCookies();
-        StatusText.Text = "Niet ingelogd · #NorvoNia staat vast";
+        StatusText.Text = status;
     }
 
     private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
