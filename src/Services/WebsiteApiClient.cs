@@ -151,7 +151,7 @@ public sealed class WebsiteApiClient : IDisposable
     public async Task<UserSession> LoginAsync(string login, string password, bool remember, CancellationToken ct = default)
     {
         await EnsureApiResolvedAsync(ct).ConfigureAwait(false);
-        var response = await _http.PostAsJsonAsync(_apiUri, new { action = "login", login, password, remember }, _json, ct).ConfigureAwait(false);
+        using var response = await _http.PostAsJsonAsync(_apiUri, new { action = "login", login, password, remember }, _json, ct).ConfigureAwait(false);
         var payload = await ReadAsync(response, ct).ConfigureAwait(false);
         if (!payload.Ok) throw new WebsiteApiException(payload.Error ?? "Inloggen mislukt.", (int)response.StatusCode);
         return Map(payload);
@@ -160,7 +160,7 @@ public sealed class WebsiteApiClient : IDisposable
     public async Task<UserSession> GuestAsync(string? nick, CancellationToken ct = default)
     {
         await EnsureApiResolvedAsync(ct).ConfigureAwait(false);
-        var response = await _http.PostAsJsonAsync(_apiUri, new { action = "guest", nick }, _json, ct).ConfigureAwait(false);
+        using var response = await _http.PostAsJsonAsync(_apiUri, new { action = "guest", nick }, _json, ct).ConfigureAwait(false);
         var payload = await ReadAsync(response, ct).ConfigureAwait(false);
         if (!payload.Ok) throw new WebsiteApiException(payload.Error ?? "Gastlogin mislukt.", (int)response.StatusCode);
         return Map(payload);
@@ -169,7 +169,7 @@ public sealed class WebsiteApiClient : IDisposable
     public async Task<IReadOnlyDictionary<string, UserProfileInfo>> FetchUserProfilesAsync(IEnumerable<string> nicks, string csrf, CancellationToken ct = default)
     {
         await EnsureApiResolvedAsync(ct).ConfigureAwait(false);
-        var response = await _http.PostAsJsonAsync(
+        using var response = await _http.PostAsJsonAsync(
             _apiUri,
             new { action = "user_profiles", csrf, nicks },
             _json,
@@ -638,7 +638,7 @@ public sealed class WebsiteApiClient : IDisposable
     public async Task<ChatStyleInfo> SaveChatStyleAsync(ChatStyleInfo style, string csrf, CancellationToken ct = default)
     {
         await EnsureApiResolvedAsync(ct).ConfigureAwait(false);
-        var response = await _http.PostAsJsonAsync(_apiUri,
+        using var response = await _http.PostAsJsonAsync(_apiUri,
             new { action = "save_style", csrf, style = new { color = style.Color, bold = style.Bold, italic = style.Italic, font = style.Font } },
             _json, ct).ConfigureAwait(false);
         var payload = await ReadAsync(response, ct).ConfigureAwait(false);
@@ -659,7 +659,7 @@ public sealed class WebsiteApiClient : IDisposable
         try
         {
             await EnsureApiResolvedAsync(ct).ConfigureAwait(false);
-            await _http.PostAsJsonAsync(_apiUri, new { action = "logout" }, _json, ct).ConfigureAwait(false);
+            using var response = await _http.PostAsJsonAsync(_apiUri, new { action = "logout" }, _json, ct).ConfigureAwait(false);
         }
         finally
         {
